@@ -403,8 +403,9 @@ public partial class MainWindow : Window
             try
             {
                 path = await Diagnostics.WriteDiagnosticAsync(
-                    testUrl: diagUrl,
-                    reachabilityTimeout: TimeSpan.FromMinutes(10));
+                    null,
+                    probeUrl: diagUrl,
+                    httpTimeout: TimeSpan.FromMinutes(10));
             }
             catch
             {
