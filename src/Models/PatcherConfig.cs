@@ -35,34 +35,34 @@ public sealed class PatchComponent
 public sealed class PatcherConfig
 {
     [JsonPropertyName("serverName")]
-    public string ServerName { get; set; }
+    public string ServerName { get; set; } = "";
 
     [JsonPropertyName("subtitle")]
-    public string Subtitle { get; set; }
+    public string Subtitle { get; set; } = "";
 
     [JsonPropertyName("windowTitle")]
-    public string WindowTitle { get; set; }
+    public string WindowTitle { get; set; } = "";
 
     [JsonPropertyName("accentColor")]
-    public string AccentColor { get; set; }
+    public string AccentColor { get; set; } = "";
 
     [JsonPropertyName("backgroundImage")]
-    public string BackgroundImage { get; set; }
+    public string BackgroundImage { get; set; } = "";
 
     [JsonPropertyName("serverIp")]
-    public string ServerIp { get; set; }
+    public string ServerIp { get; set; } = AllowedServers.Default;
 
     [JsonPropertyName("serverPort")]
     public int ServerPort { get; set; }
 
     [JsonPropertyName("clientVersion")]
-    public string ClientVersion { get; set; }
+    public string ClientVersion { get; set; } = "";
 
     [JsonPropertyName("uoDirectory")]
-    public string UoDirectory { get; set; }
+    public string UoDirectory { get; set; } = "";
 
     [JsonPropertyName("plugins")]
-    public string Plugins { get; set; }
+    public string Plugins { get; set; } = "";
 
     [JsonPropertyName("saveAccount")]
     public bool SaveAccount { get; set; }
@@ -71,16 +71,16 @@ public sealed class PatcherConfig
     public bool AutoLogin { get; set; }
 
     [JsonPropertyName("patchBaseUrl")]
-    public string PatchBaseUrl { get; set; }
+    public string PatchBaseUrl { get; set; } = "";
 
     [JsonPropertyName("autoUpdate")]
     public bool AutoUpdate { get; set; }
 
     [JsonPropertyName("components")]
-    public List<PatchComponent> Components { get; set; }
+    public List<PatchComponent> Components { get; set; } = new();
 
     [JsonPropertyName("newsUrl")]
-    public string NewsUrl { get; set; }
+    public string NewsUrl { get; set; } = "";
 
     [JsonIgnore]
     public string ClientDir => Path.Combine(AppContext.BaseDirectory, "Client");
@@ -164,6 +164,10 @@ public sealed class PatcherConfig
         }
 
         var json = JsonSerializer.Serialize(this, JsonOptions);
+        if (File.Exists(ConfigPath))
+            File.SetAttributes(ConfigPath, FileAttributes.Normal);
+
         File.WriteAllText(ConfigPath, json);
+        MakeReadOnly();
     }
 }
