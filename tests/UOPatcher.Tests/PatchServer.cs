@@ -40,7 +40,7 @@ internal sealed class PatchServer : IDisposable
     /// Publishes a component as PatcherCore reads it: the files under {name}/, and
     /// {name}/patch-manifest.json; with a zip name, also the zip of all the files.
     /// </summary>
-    public PatchManifest Publish(string name, Dictionary<string, byte[]> files, string zipFile = "", string? zipHash = null)
+    public void Publish(string name, Dictionary<string, byte[]> files, string zipFile = "", string? zipHash = null)
     {
         foreach (var (path, bytes) in files)
             Files[$"{name}/{path}"] = bytes;
@@ -66,10 +66,9 @@ internal sealed class PatchServer : IDisposable
             manifest = manifest with { ZipFile = zipFile, ZipSize = zip.Length, ZipHash = zipHash ?? Sha256(zip) };
         }
         Files[$"{name}/patch-manifest.json"] = JsonSerializer.SerializeToUtf8Bytes(manifest);
-        return manifest;
     }
 
-    public static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
+    private static string Sha256(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
     private async Task AcceptLoopAsync()
     {

@@ -75,7 +75,7 @@ public sealed class PatcherCoreTests : IDisposable
     [Fact]
     public async Task MissingFile_FailsAfterRetries_AndIsLogged()
     {
-        var manifest = _server.Publish("cuo", new() { ["missing.bin"] = Bytes("gone") });
+        _server.Publish("cuo", new() { ["missing.bin"] = Bytes("gone") });
         _server.Files.TryRemove("cuo/missing.bin", out _);
 
         var ex = await Assert.ThrowsAsync<PatchDownloadException>(() => PatchAsync("cuo"));
