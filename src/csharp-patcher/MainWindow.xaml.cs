@@ -231,7 +231,7 @@ public partial class MainWindow : Window
                 logPath = await Diagnostics.WriteDiagnosticAsync(
                     ex,
                     diagUrl,
-                    TimeSpan.FromMinutes(10));
+                    httpTimeout: TimeSpan.FromMinutes(10));
             }
             catch
             {
