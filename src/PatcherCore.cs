@@ -160,7 +160,7 @@ namespace UOPatcher
             int total = remoteManifest.Files.Count;
             int checkedCount = 0;
             long lastProgressTicks = 0; // throttle: only report every ~200ms (Environment.TickCount64 accuracy is ~15ms on Windows, unreliable below 100ms)
-            var progressLock = new object(); // HashSet<string> is not thread-safe; serialize localFiles.Remove()
+            var localFilesLock = new object(); // HashSet<string> is not thread-safe; serialize localFiles.Remove()
 
             await Parallel.ForEachAsync(remoteManifest.Files, new ParallelOptions
             {
@@ -173,7 +173,7 @@ namespace UOPatcher
                 if (IsPatcherStateFile(remoteFile.Path))
                 {
                     // State files are never downloaded as part of the diff; just mark as checked.
-                    lock (progressLock) localFiles.Remove(remoteFile.Path);
+                    lock (localFilesLock) localFiles.Remove(remoteFile.Path);
                     Interlocked.Increment(ref checkedCount);
                     return;
                 }
@@ -202,7 +202,7 @@ namespace UOPatcher
                         }
                     }
 
-                    lock (progressLock) localFiles.Remove(remoteFile.Path);
+                    lock (localFilesLock) localFiles.Remove(remoteFile.Path);
                 }
                 else
                 {
@@ -225,7 +225,7 @@ namespace UOPatcher
             hashCache.Save();
 
             // files we have extra locally — delete, unless protected or a patcher state file
-            // (`localFiles` is safe to enumerate here — the parallel loop above mutated it only under progressLock)
+            // (`localFiles` is safe to enumerate here — the parallel loop above mutated it only under localFilesLock)
             var toDelete = localFiles.Where(f => !IsProtectedFile(f) && !IsPatcherStateFile(f)).ToList();
 
             var downloadSet = new HashSet<string>(toDownloadBag.Select(e => e.Path), StringComparer.OrdinalIgnoreCase);
