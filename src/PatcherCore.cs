@@ -280,14 +280,13 @@ namespace UOPatcher
                         {
                             bytesDownloaded += file.Size;
                             speedTracker.RecordBytes(file.Size);
-                            int c = completed + 1;
-                            completed = c;
+                            completed++;
                             progress?.Report(new PatchProgress
                             {
                                 ComponentLabel = componentLabel,
                                 Status = "Downloading updates...",
                                 CurrentFile = file.Path,
-                                FilesCompleted = c,
+                                FilesCompleted = completed,
                                 TotalFiles = total,
                                 BytesDownloaded = bytesDownloaded,
                                 TotalBytes = totalBytes,
@@ -310,9 +309,8 @@ namespace UOPatcher
                     if (File.Exists(fullPath))
                         File.Delete(fullPath);
 
-                    int c = completed + 1;
-                    completed = c;
-                    progress?.Report(new PatchProgress { ComponentLabel = componentLabel, Status = "Cleaning up...", CurrentFile = relativePath, FilesCompleted = c, TotalFiles = total, BytesDownloaded = bytesDownloaded, TotalBytes = totalBytes });
+                    completed++;
+                    progress?.Report(new PatchProgress { ComponentLabel = componentLabel, Status = "Cleaning up...", CurrentFile = relativePath, FilesCompleted = completed, TotalFiles = total, BytesDownloaded = bytesDownloaded, TotalBytes = totalBytes });
                 }
 
                 RemoveEmptyDirectories(localRootDir);
